@@ -7,7 +7,9 @@ internal sealed class DpsWindow
 {
     private readonly Queue<KeyValuePair<float, float>> hits =
         new Queue<KeyValuePair<float, float>>();
-    private float total;
+    private float total, lastBurstTime;
+    private double burstDamage;
+    private bool burstActive;
     public float Peak { get; private set; }
     public float TotalDamage { get; private set; }
     public int Kills { get; private set; }
@@ -23,6 +25,25 @@ internal sealed class DpsWindow
     }
 
     public void AddKill() { Kills++; }
+
+    public void AddBurst(float time, float damage)
+    {
+        if (damage <= 0f || float.IsNaN(damage) || float.IsInfinity(damage)) return;
+        // A gap of 4.5 s or more starts a new burst instead of adding to the old one.
+        if (!burstActive || time - lastBurstTime >= 4.5f) burstDamage = 0;
+        burstDamage += damage;
+        lastBurstTime = time;
+        burstActive = true;
+    }
+
+    public double Burst(float time, out float remaining)
+    {
+        // remaining counts down from 4.5 s after the last burst hit, and the burst resets once it
+        // reaches zero.
+        remaining = burstActive ? 4.5f - (time - lastBurstTime) : 0f;
+        if (remaining <= 0f) { burstDamage = 0; burstActive = false; return 0; }
+        return burstDamage;
+    }
     public CombatStats Snapshot(float time)
     {
         return new CombatStats { Dps = Current(time), Max = Peak, TotalDamage = TotalDamage, Kills = Kills, TotalsKnown = true, DamageKnown = true };
@@ -39,6 +60,7 @@ internal sealed class DpsWindow
     public void Clear()
     {
         hits.Clear(); total = 0f; Peak = 0f; TotalDamage = 0f; Kills = 0;
+        burstDamage = 0; lastBurstTime = 0f; burstActive = false;
     }
 }
 

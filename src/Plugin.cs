@@ -19,6 +19,7 @@ using UnityEngine.SceneManagement;
 public sealed class Plugin : BaseUnityPlugin
 {
     private readonly LocalDpsLabel localLabel = new LocalDpsLabel();
+    private readonly BurstLabel burstLabel = new BurstLabel();
     private readonly StatsText fallbackText = new StatsText();
     private static readonly DpsWindow Window = new DpsWindow();
     private static readonly HashSet<EnemyCore> EstimatedKills
@@ -146,6 +147,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (damageRpcHooks != null) damageRpcHooks.Dispose();
         if (network != null) network.Dispose();
         localLabel.Clear();
+        burstLabel.Clear();
         Instance = null;
         // Publishing null withdraws the stats provider so other mods stop calling StatsFor after
         // unload.
@@ -165,6 +167,7 @@ public sealed class Plugin : BaseUnityPlugin
         // boundaries own the reset.
         if (!missionHooksReady) ResetStats();
         localLabel.Clear();
+        burstLabel.Clear();
         // A new scene gives the local HUD label another chance after an earlier failure.
         localHudFailed = false;
     }
@@ -196,6 +199,7 @@ public sealed class Plugin : BaseUnityPlugin
             && !(data.target is DynamicTrainingTarget)) || amount <= 0f
             || float.IsNaN(amount) || float.IsInfinity(amount)) return;
         Window.Add(Time.unscaledTime, amount);
+        Window.AddBurst(Time.unscaledTime, amount);
     }
 
     private void Update()
@@ -217,6 +221,10 @@ public sealed class Plugin : BaseUnityPlugin
                 as EquippableHUDOverlay[] : null;
             localLabel.Refresh(look != null ? look.PlayerTitleText : null,
                 gearHuds, Window.Snapshot(Time.unscaledTime));
+            float remaining;
+            double burst = Window.Burst(Time.unscaledTime, out remaining);
+            burstLabel.Refresh(look != null ? look.PlayerTitleText : null,
+                burst, remaining);
         }
         catch (Exception e)
         {
@@ -224,6 +232,7 @@ public sealed class Plugin : BaseUnityPlugin
             // throwing and logging every frame.
             localHudFailed = true;
             localLabel.Clear();
+            burstLabel.Clear();
             Logger.LogWarning("DPS local HUD could not be created: " + e);
         }
     }

@@ -142,11 +142,21 @@ public class MissionManager : NetworkBehaviour
     private void OnDestroy() { if (Instance == this) Instance = null; }
 }
 
+/// <summary>A teammate's panel on the HUD; the game initialises one when a teammate joins.</summary>
 public class TeammateHUD : MonoBehaviour
 {
     private TextMeshProUGUI nameText;
     private Player player;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize(Player player) { this.player = player; }
+    public void Initialize(Player player)
+    {
+        this.player = player;
+        if (nameText == null)
+        {
+            nameText = new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            nameText.transform.SetParent(transform, false);
+        }
+        nameText.text = player.name;
+    }
 }

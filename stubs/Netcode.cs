@@ -67,6 +67,8 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
         }
 
+        void OnDestroy() { Shutdown(); }
+
         public void Shutdown()
         {
             if (!IsListening) return;

@@ -69,7 +69,8 @@ public class LocalFiguresTests : HostTest
         Assert.Equal(1f, burst.color.a);
         EngineLoop.Frame(0.9f);
         Assert.Equal(0.5f, burst.color.a, 3);
-        EngineLoop.Frame(0.4f);
+        // A little over 0.4 s, as the clock is a float.
+        EngineLoop.Frame(0.401f);
         Assert.Null(Shown("DPS Checker Burst Damage"));
     }
 

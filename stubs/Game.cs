@@ -99,6 +99,7 @@ public class Throwable : NetworkBehaviour, IDamageSource
 
 public class EnemyPart : NetworkBehaviour, ITarget
 {
+    const uint DamageRpc = 3500258196u, KillRpc = 3954280513u;
     public float health = 100f;
     public FollowTypes Type { get { return FollowTypes.Enemy; } }
     public bool IsAlive { get { return health > 0f; } }
@@ -107,12 +108,34 @@ public class EnemyPart : NetworkBehaviour, ITarget
     public void ApplyDamage_Server(DamageData data, IDamageSource source)
     {
         if (!IsAlive) return;
-        health -= data.damage;
-        if (health <= 0f) { health = 1f; Kill_Server(source); }
+        if (data.damage >= health) Kill_Server(source);
+        else health -= data.damage;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Kill_Server(IDamageSource source) { health = 0f; }
+
+    protected override void __initializeRpcs()
+    {
+        __registerRpc(DamageRpc, __rpc_handler_3500258196);
+        __registerRpc(KillRpc, __rpc_handler_3954280513);
+    }
+
+    // A client's side of the server's damage RPC: damage, then its source.
+    static void __rpc_handler_3500258196(NetworkBehaviour target, FastBufferReader reader, __RpcParams parameters)
+    {
+        reader.ReadValueSafe(out DamageData data);
+        reader.ReadValueSafe(out NetworkBehaviourReference source);
+        EnemyPart part = (EnemyPart)target;
+        part.health = Math.Max(0f, part.health - data.damage);
+    }
+
+    // A client's side of the server's kill RPC: the killing source alone.
+    static void __rpc_handler_3954280513(NetworkBehaviour target, FastBufferReader reader, __RpcParams parameters)
+    {
+        reader.ReadValueSafe(out NetworkBehaviourReference source);
+        ((EnemyPart)target).health = 0f;
+    }
 }
 
 public class EnemyCore : EnemyPart { }
@@ -123,6 +146,15 @@ public class ObjectTarget : NetworkBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage_Server(DamageData data, IDamageSource source) { damageTaken += data.damage; }
+
+    protected override void __initializeRpcs() { __registerRpc(4264469793u, __rpc_handler_4264469793); }
+
+    static void __rpc_handler_4264469793(NetworkBehaviour target, FastBufferReader reader, __RpcParams parameters)
+    {
+        reader.ReadValueSafe(out DamageData data);
+        reader.ReadValueSafe(out NetworkBehaviourReference source);
+        ((ObjectTarget)target).damageTaken += data.damage;
+    }
 }
 
 public class DynamicTrainingTarget : ObjectTarget, ITarget
@@ -134,6 +166,8 @@ public class DynamicTrainingTarget : ObjectTarget, ITarget
 public class MissionManager : NetworkBehaviour
 {
     public static MissionManager Instance { get; set; }
+
+    private void Awake() { Instance = this; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMissionStarted_Client() { }

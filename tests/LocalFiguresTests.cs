@@ -83,6 +83,27 @@ public class LocalFiguresTests : HostTest
         SceneManager.LoadScene("Hub");
         Assert.Null(Shown("DPS Checker Local"));
         Assert.Null(Shown("DPS Checker Burst Damage"));
+        // With the mission hooks in place, a scene load keeps the figures.
+        EngineLoop.Frame(0.2f);
+        Assert.Equal("DPS 50  T 50  K 0", Shown("DPS Checker Local").text);
+    }
+
+    [Fact]
+    public void TheCurrentMissionsBoundariesClearTheFiguresAndAStaleManagersDoNot()
+    {
+        MissionManager stale = new GameObject("Old mission").AddComponent<MissionManager>();
+        MissionManager mission = new GameObject("Mission").AddComponent<MissionManager>();
+        Hit(Enemy, 50f);
+        UnityEngine.Object.Destroy(stale);
+        EngineLoop.Frame(0.1f);
+        Assert.Equal("DPS 50  T 50  K 0", Shown("DPS Checker Local").text);
+        mission.OnMissionStarted_Client();
+        EngineLoop.Frame(0.1f);
+        Assert.Equal("DPS 0  T 0  K 0", Shown("DPS Checker Local").text);
+        Hit(Enemy, 30f); Kill(Enemy);
+        UnityEngine.Object.Destroy(mission);
+        EngineLoop.Frame(0.1f);
+        Assert.Equal("DPS 0  T 0  K 0", Shown("DPS Checker Local").text);
     }
 
     [Fact]

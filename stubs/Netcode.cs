@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { UnreliableSequenced, ReliableSequenced }
 
     public class NetworkClient
     {

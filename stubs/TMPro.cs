@@ -5,9 +5,9 @@ using UnityEngine;
 namespace TMPro
 {
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    public enum TextAlignmentOptions { TopLeft, Left, BottomLeft, MidlineLeft, Center }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextOverflowModes { Overflow }
+    public enum TextAlignmentOptions { TopLeft, BottomLeft, MidlineLeft }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1 }
 
     public class TextMeshProUGUI : MonoBehaviour
     {

@@ -160,7 +160,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Transform parent { get { return parentNode; } set { SetParent(value, true); } }
         public Vector3 position { get { return parentNode != null ? parentNode.position + localPosition : localPosition; } }
-        public int childCount { get { return children.Count; } }
 
         public Transform GetChild(int index) { return children[index]; }
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -375,5 +374,5 @@ namespace UnityEngine.SceneManagement
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { None, Temp, Persistent }
 }

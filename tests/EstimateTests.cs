@@ -63,7 +63,9 @@ public class EstimateTests : HostTest
         TeammateHUD hud = Under<TeammateHUD>(Hud, "Teammate HUD", 0f);
         hud.Initialize(mate);
         Enemy.ApplyDamage_Server(Damage(40f), GunOf(mate));
-        Enemy.ApplyDamage_Server(Damage(30f), new GameObject("Grenade").AddComponent<Throwable>().With(mate));
+        Throwable grenade = new GameObject("Grenade").AddComponent<Throwable>();
+        grenade.Player = mate;
+        Enemy.ApplyDamage_Server(Damage(30f), grenade);
         new GameObject("Dummy").AddComponent<DynamicTrainingTarget>().ApplyDamage_Server(Damage(20f), GunOf(mate));
         EngineLoop.Frame(0.1f);
         Assert.Equal("DPS ~90  T ~90  K ~0", hud.transform.GetChild(1).GetComponent<TextMeshProUGUI>().text);
@@ -144,9 +146,4 @@ public class EstimateTests : HostTest
         UnityEngine.Object.Destroy(Plugin);
         Assert.Equal("__rpc_handler_3500258196", Table[typeof(EnemyCore)][DamageRpc].Method.Name);
     }
-}
-
-static class ThrowableExtensions
-{
-    public static Throwable With(this Throwable thrown, Player owner) { thrown.Player = owner; return thrown; }
 }

@@ -142,7 +142,7 @@ internal static class DamageRpcReader
         // A separate reader at the original's position is used and disposed here, so the reader
         // passed to the real handler is not advanced.
         using (FastBufferReader reader = new FastBufferReader(original,
-            Allocator.Temp, original.Length, original.Position))
+            Allocator.Temp, original.Length - original.Position, original.Position))
         {
             reader.ReadValueSafe(out damage);
             reader.ReadValueSafe(out source);
@@ -152,7 +152,7 @@ internal static class DamageRpcReader
     public static NetworkBehaviourReference ReadKillSource(FastBufferReader original)
     {
         using (FastBufferReader reader = new FastBufferReader(original,
-            Allocator.None, original.Length, original.Position, Allocator.Temp))
+            Allocator.None, original.Length - original.Position, original.Position, Allocator.Temp))
         {
             reader.ReadValueSafe(out NetworkBehaviourReference source);
             return source;

@@ -134,7 +134,7 @@ internal static class DamageRpcReader
     {
         // Reads from a copy at the current position so the original reader's position is unchanged
         // for the real handler.
-        using (FastBufferReader copy = new FastBufferReader(original, Allocator.None, original.Length, original.Position, Allocator.Temp))
+        using (FastBufferReader copy = new FastBufferReader(original, Allocator.None, original.Length - original.Position, original.Position, Allocator.Temp))
         {
             copy.ReadValueSafe(out damage);
             copy.ReadValueSafe(out source);
@@ -143,7 +143,7 @@ internal static class DamageRpcReader
 
     public static NetworkBehaviourReference ReadKillSource(FastBufferReader original)
     {
-        using (FastBufferReader copy = new FastBufferReader(original, Allocator.None, original.Length, original.Position, Allocator.Temp))
+        using (FastBufferReader copy = new FastBufferReader(original, Allocator.None, original.Length - original.Position, original.Position, Allocator.Temp))
         {
             copy.ReadValueSafe(out NetworkBehaviourReference source);
             return source;

@@ -223,12 +223,10 @@ namespace Unity.Netcode
             cursor = new Cursor(bytes, bytes.Length, 0);
         }
 
-        /// <summary>A new reader over the first length bytes of reader's buffer, reading from offset.</summary>
+        /// <summary>A new reader over a copy of length bytes of reader's buffer from offset; a copy past its end fails.</summary>
         public FastBufferReader(FastBufferReader reader, Allocator copyAllocator, int length = -1, int offset = 0,
             Allocator internalAllocator = Allocator.Persistent)
-        {
-            cursor = new Cursor(reader.cursor.Bytes, length < 0 ? reader.Length : length, offset);
-        }
+            : this(reader.cursor.Bytes.AsSpan(0, reader.Length).ToArray(), copyAllocator, length, offset) { }
 
         public int Length { get { return cursor.Length; } }
         public int Position { get { return cursor.Position; } }

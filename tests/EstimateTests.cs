@@ -48,10 +48,14 @@ public class EstimateTests : HostTest
 
     static FastBufferReader Rpc(NetworkBehaviour source, float? damage)
     {
-        FastBufferWriter writer = new FastBufferWriter(16, Allocator.Temp);
+        // Netcode hands the handler a reader already past the message header.
+        FastBufferWriter writer = new FastBufferWriter(20, Allocator.Temp);
+        writer.WriteValueSafe(damage.HasValue ? DamageRpc : KillRpc);
         if (damage.HasValue) writer.WriteValueSafe(new DamageData { damage = damage.Value });
         writer.WriteValueSafe(new NetworkBehaviourReference(source));
-        return new FastBufferReader(writer.ToArray(), Allocator.Temp);
+        FastBufferReader reader = new FastBufferReader(writer.ToArray(), Allocator.Temp);
+        reader.ReadValueSafe(out uint _);
+        return reader;
     }
 
     static DamageData Damage(float amount) { return new DamageData { damage = amount }; }

@@ -157,7 +157,7 @@ namespace Unity.Netcode
             InitializeVariables();
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal void InitializeVariables()
         {
             if (__rpc_func_table.ContainsKey(GetType())) return;
@@ -194,7 +194,7 @@ namespace Unity.Netcode
     {
         readonly Cursor cursor;
 
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { cursor = new Cursor(new byte[size], size, 0); }
+        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { cursor = new Cursor(new byte[size]); }
 
         public int Length { get { return cursor.Position; } }
         public int Position { get { return cursor.Position; } }
@@ -220,21 +220,21 @@ namespace Unity.Netcode
         public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
         {
             byte[] bytes = buffer.AsSpan(offset, length < 0 ? buffer.Length - offset : length).ToArray();
-            cursor = new Cursor(bytes, bytes.Length, 0);
+            cursor = new Cursor(bytes);
         }
 
         /// <summary>A new reader over a copy of length bytes of reader's buffer from offset; a copy past its end fails.</summary>
         public FastBufferReader(FastBufferReader reader, Allocator copyAllocator, int length = -1, int offset = 0,
             Allocator internalAllocator = Allocator.Persistent)
-            : this(reader.cursor.Bytes.AsSpan(0, reader.Length).ToArray(), copyAllocator, length, offset) { }
+            : this(reader.cursor.Bytes, copyAllocator, length, offset) { }
 
-        public int Length { get { return cursor.Length; } }
+        public int Length { get { return cursor.Bytes.Length; } }
         public int Position { get { return cursor.Position; } }
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             int size = Unsafe.SizeOf<T>();
-            if (cursor.Position + size > cursor.Length)
+            if (cursor.Position + size > cursor.Bytes.Length)
                 throw new OverflowException("Reading past the end of the buffer.");
             value = MemoryMarshal.Read<T>(cursor.Bytes.AsSpan(cursor.Position));
             cursor.Position += size;
@@ -246,7 +246,7 @@ namespace Unity.Netcode
     sealed class Cursor
     {
         public readonly byte[] Bytes;
-        public int Length, Position;
-        public Cursor(byte[] bytes, int length, int position) { Bytes = bytes; Length = length; Position = position; }
+        public int Position;
+        public Cursor(byte[] bytes) { Bytes = bytes; }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using MycopunkShared;
 using Pigeon.Movement;
 using TMPro;
 using Unity.Collections;
@@ -17,7 +16,7 @@ public class EstimateTests : HostTest
             .GetField("__rpc_func_table", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
     readonly NetworkManager host = new GameObject("Host").AddComponent<NetworkManager>();
     readonly Player mate = new GameObject("Mate").AddComponent<Player>();
-    static string Stats(ulong clientId) { return ModChannels.Get<Func<ulong, string>>("MycopunkShared.DpsChecker.Stats.v1")(clientId); }
+    static string Stats(ulong clientId) { return Provider()(clientId); }
 
     // Each of these types is spawned by one test only, as the RPC table outlives a test.
     sealed class Turret : NetworkBehaviour, IDamageSource, IGear { public UnityEngine.Object GetBase() { return this; } }

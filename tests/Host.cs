@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using MycopunkShared;
 using Pigeon.Movement;
 using TMPro;
 using Unity.Netcode;
@@ -36,6 +37,9 @@ public abstract class HostTest : IDisposable
     }
 
     protected static Plugin Load() { return new GameObject("BepInEx_Manager").AddComponent<Plugin>(); }
+
+    /// <summary>The stats provider the plugin publishes for other mods, or null.</summary>
+    protected static Func<ulong, string> Provider() { return ModChannels.Get<Func<ulong, string>>("MycopunkShared.DpsChecker.Stats.v1"); }
 
     protected static T Under<T>(GameObject parent, string name, float y) where T : Component
     {

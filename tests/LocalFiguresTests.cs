@@ -1,7 +1,5 @@
-using System;
 using HarmonyLib;
 using Pigeon.Movement;
-using MycopunkShared;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -14,14 +12,12 @@ public class LocalFiguresTests : HostTest
         public bool IsAlive { get { return true; } }
     }
 
-    const string Provider = "MycopunkShared.DpsChecker.Stats.v1";
-
     [Fact]
     public void LoadPatchesTheGamePublishesTheProviderAndLogs()
     {
         Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(PlayerData), "OnLocalPlayerDamageTarget"));
         Assert.Contains(patches.Postfixes, patch => patch.owner == "mycopunk.dpschecker");
-        Assert.NotNull(ModChannels.Get<Func<ulong, string>>(Provider));
+        Assert.NotNull(Provider());
         Assert.Contains("[Info   :DPS Checker] DPS Checker loaded.", Log.ToString());
     }
 
@@ -113,7 +109,7 @@ public class LocalFiguresTests : HostTest
         EngineLoop.Frame(0.2f);
         UnityEngine.Object.Destroy(Plugin);
         Assert.Null(Shown("DPS Checker Local"));
-        Assert.Null(ModChannels.Get<Func<ulong, string>>(Provider));
+        Assert.Null(Provider());
         Hit(Enemy, 70f);
         Kill(Enemy);
         Plugin = Load();

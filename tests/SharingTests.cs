@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using MycopunkShared;
 using Pigeon.Movement;
 using TMPro;
 using Unity.Collections;
@@ -22,7 +21,7 @@ public class SharingTests : HostTest
         NetworkManager.Singleton = host;
         Player.LocalPlayer.Spawn(host, 0, true);
         EngineLoop.Frame(0.1f);
-        stats = ModChannels.Get<Func<ulong, string>>("MycopunkShared.DpsChecker.Stats.v1");
+        stats = Provider();
     }
 
     static NetworkManager Client()

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MycopunkShared;
 using Pigeon.Movement;
 using TMPro;
 using Unity.Netcode;
@@ -78,12 +77,12 @@ public class TeammateTests : HostTest
     public void TheProviderGivesLocalFiguresAndIsWithdrawnOnUnload()
     {
         TeammateHUD hud = Join(1);
-        Func<ulong, string> stats = ModChannels.Get<Func<ulong, string>>("MycopunkShared.DpsChecker.Stats.v1");
+        Func<ulong, string> stats = Provider();
         Hit(Enemy, 120f); Hit(Enemy, 30f); Kill(Enemy);
         Assert.Equal("150 DPS, 1 kills", stats(0));
         Assert.Null(stats(7));
         UnityEngine.Object.Destroy(Plugin);
-        Assert.Null(ModChannels.Get<Func<ulong, string>>("MycopunkShared.DpsChecker.Stats.v1"));
+        Assert.Null(Provider());
         Assert.Empty(Lines(hud));
     }
 }

@@ -123,9 +123,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Damage and kill RPC handlers are hooked per target type. InstallExisting covers
             // types already loaded, and OnNetworkVariablesInitialized covers types that appear
             // later.
-            damageRpcHooks = new DamageRpcHooks(Logger,
-                new Action<NetworkBehaviour, FastBufferReader>(OnEnemyDamageRpc),
-                new Action<NetworkBehaviour, FastBufferReader>(OnEnemyKillRpc));
+            damageRpcHooks = new DamageRpcHooks(Logger, OnEnemyDamageRpc, OnEnemyKillRpc);
             harmony.Patch(AccessTools.Method(typeof(NetworkBehaviour),
                 "InitializeVariables"), postfix: new HarmonyMethod(typeof(Plugin),
                 nameof(OnNetworkVariablesInitialized)));
@@ -356,15 +354,15 @@ public sealed class Plugin : BaseUnityPlugin
             && (__instance is EnemyPart || __instance is DynamicTrainingTarget))
             Instance.damageRpcHooks.Install(__instance.GetType());
     }
-    private static void OnEnemyDamageRpc(NetworkBehaviour __0,
-        FastBufferReader __1)
+    private static void OnEnemyDamageRpc(NetworkBehaviour target,
+        FastBufferReader reader)
     {
         try
         {
-            if (!(__0 is EnemyPart) && !(__0 is DynamicTrainingTarget)) return;
+            if (!(target is EnemyPart) && !(target is DynamicTrainingTarget)) return;
             // Damage RPCs are read only on pure clients; the host records the same hits in the
             // server prefixes.
-            if (__0.IsServer || !__0.IsClient) return;
+            if (target.IsServer || !target.IsClient) return;
             if (!estimateRpcLogged && Instance != null)
             {
                 estimateRpcLogged = true;
@@ -373,9 +371,9 @@ public sealed class Plugin : BaseUnityPlugin
             }
             DamageData data;
             NetworkBehaviourReference sourceBehaviour;
-            DamageRpcReader.Read(__1, out data, out sourceBehaviour);
+            DamageRpcReader.Read(reader, out data, out sourceBehaviour);
             NetworkBehaviour source;
-            RecordEstimate(__0, data, sourceBehaviour.TryGet(out source)
+            RecordEstimate(target, data, sourceBehaviour.TryGet(out source)
                 ? source as IDamageSource : null, true);
         }
         catch (Exception e)

@@ -45,10 +45,10 @@ internal sealed class DpsNetwork : IDisposable
             if (UnityEngine.Time.unscaledTime < nextSend) return;
             if (!manager.IsServer)
             {
-                // A client sends every 0.25 s while it holds values from the host (id 0), and once
-                // a second otherwise.
-                nextSend = UnityEngine.Time.unscaledTime + (values.TryGet(0, UnityEngine.Time.unscaledTime, out _) ? .25f : 1f);
-                Send(0, manager.LocalClientId, localStats);
+                // A client sends every 0.25 s while it holds values from the host, and once a second
+                // otherwise.
+                nextSend = UnityEngine.Time.unscaledTime + (values.TryGet(NetworkManager.ServerClientId, UnityEngine.Time.unscaledTime, out _) ? .25f : 1f);
+                Send(NetworkManager.ServerClientId, manager.LocalClientId, localStats);
                 return;
             }
             nextSend = UnityEngine.Time.unscaledTime + .25f;
@@ -119,7 +119,7 @@ internal sealed class DpsNetwork : IDisposable
                 // A sender only joins the relay list once its values are accepted.
                 if (values.Set(source, value, UnityEngine.Time.unscaledTime)) peers.Add(sender);
             }
-            else if (sender == 0 && source != manager.LocalClientId)
+            else if (sender == NetworkManager.ServerClientId && source != manager.LocalClientId)
                 values.Set(source, value, UnityEngine.Time.unscaledTime);
         }
         catch (Exception error) { log.LogWarning("Invalid DPS message: " + error.Message); }

@@ -52,7 +52,7 @@ public class SharingTests : HostTest
                     case int count: writer.WriteValueSafe(count); break;
                     case byte flag: writer.WriteValueSafe(flag); break;
                 }
-            client.CustomMessagingManager.SendNamedMessage(Message, 0, writer);
+            client.CustomMessagingManager.SendNamedMessage(Message, NetworkManager.ServerClientId, writer);
         }
     }
 

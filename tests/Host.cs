@@ -15,7 +15,7 @@ using Xunit;
 /// </summary>
 public abstract class HostTest : IDisposable
 {
-    static readonly TextWriter Console0 = Console.Out;
+    static readonly TextWriter StandardOut = Console.Out;
     protected readonly StringWriter Log = new StringWriter();
     protected readonly GameObject Hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
     protected readonly TextMeshProUGUI Title;
@@ -70,6 +70,6 @@ public abstract class HostTest : IDisposable
         EngineLoop.Quit();
         Player.LocalPlayer = null; PlayerLook.Instance = null; NetworkManager.Singleton = null;
         MissionManager.Instance = null; GameManager.players = null;
-        Console.SetOut(Console0);
+        Console.SetOut(StandardOut);
     }
 }
